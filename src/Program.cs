@@ -20,7 +20,7 @@ namespace Sys
         [DllImport("msvcrt.dll")]
         public static extern int _kbhit();
         [DllImport("Kernel32.dll")]
-        public static extern int WaitForSingleObject(IntPtr hHandle, int dwMillisenconds);
+        public static extern int WaitForSingleObject(IntPtr hHandle, int dwMilliseconds);
         [DllImport("Kernel32.dll")]
         public static extern IntPtr CreateEvent(string lpEventAttributes, bool bManualReset, bool bInitialState, string lpName);
 

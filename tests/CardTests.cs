@@ -11,7 +11,7 @@ public class CardTests
     [DllImport("libc")]
     static extern int setenv(string name, string value, int overwrite);
     [DllImport("Kernel32.dll")]
-    static extern int WaitForSingleObject(nint hHandle, int dwMillisenconds);
+    static extern int WaitForSingleObject(nint hHandle, int dwMilliseconds);
 
     static readonly double[] fLevels = { 1.5, -2.25, 7 };
 
